@@ -172,15 +172,14 @@ namespace SDF2SegY {
       
       try   
       {
-	sdfFileStream.Read(dataBuffer,0,(int)bytesToReadNextPing);
-       
          if(sdfFileStream.Position >= totalFileBytes) 
          {
             END_OF_FILE = true;
             return;
 	 }
          
-         else if(headerVersion == 3.0e3) 
+	sdfFileStream.Read(dataBuffer,0,(int)bytesToReadNextPing);
+         if(headerVersion == 3.0e3) 
            ReadKlein3000v3Ping(dataBuffer);
 	 else
            ReadKlein3000v4Ping(dataBuffer);
@@ -319,8 +318,8 @@ namespace SDF2SegY {
     samplingFrequency  = thisV3header.sampleFreq;    //  in Hz 
     pingNumber         = thisV3header.pingNumber;
     range              = thisV3header.range * 10;    // convert to cm
-    depth              = (uint)thisV3header.depth * 10;         // convert to cm
-    altitude           = (uint)thisV3header.altitude * 10;
+    depth              = (uint)(thisV3header.depth * 10);       // convert to tenths of metres
+    altitude           = (uint)(thisV3header.altitude * 10);
 
     if( thisV3header.fishLat == 0 && thisV3header.fishLon == 0)
        {
@@ -572,8 +571,8 @@ namespace SDF2SegY {
     samplingFrequency  = thisV4header.sampleFreq;    //  in Hz
     pingNumber         = thisV4header.pingNumber;
     range              = thisV4header.range * 10;    // convert to cm
-    depth              = (uint)thisV4header.depth * 10;
-    altitude           = (uint)thisV4header.altitude * 10;
+    depth              = (uint)(thisV4header.depth * 10);
+    altitude           = (uint)(thisV4header.altitude * 10);
 
     if( thisV4header.fishLat == 0 && thisV4header.fishLon == 0)
        {
