@@ -187,6 +187,7 @@ namespace SDF2SegY {
       catch
        {
 	 MessageBox.Show(String.Format("Error Reading File, File Byte Position {0}",sdfFileStream.Position));
+	 END_OF_FILE = true;
 	 return;
        }
 
