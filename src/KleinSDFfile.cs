@@ -588,7 +588,7 @@ namespace SDF2SegY {
 
     pingTime           = new  DateTime((int)thisV4header.year,(int)thisV4header.month,
                                        (int)thisV4header.day, (int)thisV4header.hour, (int)thisV4header.minute,
-                                       (int)thisV4header.second, (int)(thisV4header.fseconds * 1000) );
+                                       (int)thisV4header.second, (int)(thisV4header.fseconds % 1 * 1000) );
    heading            = (short)(thisV4header.heading * 10);        // convert to 1/10th deg
    
    pitch              = (short)(thisV4header.pitch * 10);          // convert to 1/10th deg

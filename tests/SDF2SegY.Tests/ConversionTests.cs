@@ -67,7 +67,7 @@ namespace SDF2SegY.Tests
             byte[] file = File.ReadAllBytes(segy);
             Assert.Equal(3600 + TraceSize, file.Length);
             AssertTrace(file, 1, false);
-            // fractional seconds, 0.25, in milliseconds
+            // the fraction of the seconds, 30.25, in milliseconds
             Assert.Equal(250, Field(file, 3600 + 166, 2, false));
         }
 
@@ -178,7 +178,7 @@ namespace SDF2SegY.Tests
                     Put(record, 124, BitConverter.GetBytes(7.3f));                 // altitude, m
                     Put(record, 160, BitConverter.GetBytes(45.5 * Math.PI / 180)); // fish latitude, radians
                     Put(record, 168, BitConverter.GetBytes(-63.25 * Math.PI / 180));
-                    Put(record, 216, BitConverter.GetBytes(0.25f));                // fractional seconds
+                    Put(record, 216, BitConverter.GetBytes(30.25f));               // seconds with their fraction
                     Put(record, 224, BitConverter.GetBytes(25000u));               // sampling frequency, Hz
                     int offset = headerLength;
                     for (int side = 0; side < 2; ++side)
