@@ -676,7 +676,7 @@ namespace SDF2SegY
             segyFileStream.Write(traceHeaderBytes, 0, 240);
             headerPin.Free();
 
-            return GetTraceHeaderSize();
+            return traceHeaderBytes.Length;
         }
 
 
