@@ -789,6 +789,11 @@ namespace SDF2SegY {
        return numLFPortSamples;
     }
 
+   public void CloseFile()                       // closes the SDF file once the caller is done with it
+    {
+       sdfFileStream.Close();
+    }
+
   //*************** member variables **********
 private string sdfFileName;
  public struct KleinSystem3000HeaderV4

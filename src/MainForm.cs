@@ -88,6 +88,7 @@ namespace SDF2SegY
             KleinSDFfile sdfFile = new KleinSDFfile(sdfFileName);
             if (sdfFile.GetNumberOfSamplesPerTrace() == 0)
             {
+                sdfFile.CloseFile();
                 return 0;
             }
 
@@ -119,6 +120,7 @@ namespace SDF2SegY
             }
 
             segyFile.CloseFile();
+            sdfFile.CloseFile();
             return traces;
         }
     }
