@@ -272,7 +272,7 @@ namespace SDF2SegY {
     thisV3header.hSecond   = BitConverter.ToUInt32(buffer,92);
     thisV3header.fixTimeHour   = BitConverter.ToUInt32(buffer,96);
     thisV3header.fixTimeMinute   = BitConverter.ToUInt32(buffer,100);
-    thisV3header.fixTimeSecond   = BitConverter.ToUInt32(buffer,104);
+    thisV3header.fixTimeSecond   = BitConverter.ToSingle(buffer,104);
     thisV3header.heading   = BitConverter.ToSingle(buffer,108);
     thisV3header.pitch   = BitConverter.ToSingle(buffer,112);
     thisV3header.roll   = BitConverter.ToSingle(buffer,116);
@@ -462,7 +462,7 @@ namespace SDF2SegY {
     thisV4header.hSecond                = BitConverter.ToUInt32(buffer,92);
     thisV4header.fixTimeHour            = BitConverter.ToUInt32(buffer,96);
     thisV4header.fixTimeMinute          = BitConverter.ToUInt32(buffer,100);
-    thisV4header.fixTimeSecond          = BitConverter.ToUInt32(buffer,104);
+    thisV4header.fixTimeSecond          = BitConverter.ToSingle(buffer,104);
     thisV4header.heading                = BitConverter.ToSingle(buffer,108);
     thisV4header.pitch                  = BitConverter.ToSingle(buffer,112);
     thisV4header.roll                   = BitConverter.ToSingle(buffer,116);
