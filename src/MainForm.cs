@@ -111,7 +111,7 @@ namespace SDF2SegY
                 this.progressBar.Value = (int)(100 * sdfFile.GetCurrentFilePositionBytes() / sdfFile.GetFilesSizeBytes());
                 this.progressBar.Refresh();
 
-                // END_OF_FILE is set once no ping follows the one just written.
+                // END_OF_FILE is set once no ping follows the one just written, or once a ping fails to read.
                 if (sdfFile.END_OF_FILE)
                 {
                     break;
