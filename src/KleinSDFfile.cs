@@ -345,7 +345,7 @@ namespace SDF2SegY {
    soundVel           = (short)((float)thisV3header.speedSound/10.0);      // convert to meters/sec
   
 
-   UInt16 nSamples = BitConverter.ToUInt16(buffer, 256);          // nSamples is imediately following the header 256 bytes
+   UInt16 nSamples = BitConverter.ToUInt16(buffer, v3HeaderLength);          // nSamples is imediately following the header 256 bytes
                                    
    bPtr = (uint)v3HeaderLength + 2;                                    // the new buffer pointer 
    
@@ -598,7 +598,7 @@ namespace SDF2SegY {
    soundVel           = (short)((float)thisV4header.speedSound/10.0);      // convert to meters/sec
   
 
-   UInt16 nSamples = BitConverter.ToUInt16(buffer, 512);          // nSamples is imediately following the header 512 bytes
+   UInt16 nSamples = BitConverter.ToUInt16(buffer, v4HeaderLength);          // nSamples is imediately following the header 512 bytes
                                    
    bPtr = (uint)v4HeaderLength + 2;                                    // the new buffer pointer 
    
