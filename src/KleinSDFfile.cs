@@ -205,7 +205,7 @@ namespace SDF2SegY {
 
       try
 	{   
-          sdfFileStream.Read(dataBuffer,0,(int)12);
+          sdfFileStream.Read(dataBuffer,0,12);
           if(sdfFileStream.Position >= totalFileBytes)
 	   {
 	     END_OF_FILE = true;
@@ -349,7 +349,7 @@ namespace SDF2SegY {
                                    
    bPtr = (uint)v3HeaderLength + 2;                                    // the new buffer pointer 
    
-   uint activeChannels = (uint)thisV3header.configuration &  0x0003;
+   uint activeChannels = thisV3header.configuration &  0x0003;
       
         if(activeChannels == 3 )                                    /* 0x0003 both LF channels, read in the LF array*/
         {  
@@ -377,11 +377,11 @@ namespace SDF2SegY {
 
 	    bPtr += (uint)(numLFStbdSamples) * 2;
   
-          nSamples = (ushort)BitConverter.ToUInt16(buffer, (int)bPtr);      // as before the next set of bytes represent the number of HF port samples
+          nSamples = BitConverter.ToUInt16(buffer, (int)bPtr);      // as before the next set of bytes represent the number of HF port samples
           bPtr += 2;                                             // adjust the buffer pointer again
         }
 
-        activeChannels =  (uint)thisV3header.configuration &  0x000C;
+        activeChannels =  thisV3header.configuration &  0x000C;
 
         if (activeChannels == 12)                              /* 0x000C both HF channels  */
         {        
@@ -412,7 +412,7 @@ namespace SDF2SegY {
         }
       
 
-        activeChannels = (uint)thisV3header.configuration & 0x0010;
+        activeChannels = thisV3header.configuration & 0x0010;
 
         if (activeChannels == 16)                       /* read in the sub bottom profiler 1 data */
         {   
@@ -602,7 +602,7 @@ namespace SDF2SegY {
                                    
    bPtr = (uint)v4HeaderLength + 2;                                    // the new buffer pointer 
    
-   uint activeChannels = (uint)thisV4header.configuration &  0x0003;
+   uint activeChannels = thisV4header.configuration &  0x0003;
       
         if(activeChannels == 3 )                                    /* 0x0003 both LF channels, read in the LF array*/
         {  
@@ -629,7 +629,7 @@ namespace SDF2SegY {
 	        }
 
 
-           avgPortLF = (double)(temp/ numLFPortSamples);
+           avgPortLF = temp/ numLFPortSamples;
            temp = 0;
            
            bPtr += (uint)numLFPortSamples * 2;
@@ -652,7 +652,7 @@ namespace SDF2SegY {
               temp += stbdLF[ptr];
 	    }	
 
-            avgStbdLF = (double)(temp/numLFStbdSamples) ;
+            avgStbdLF = temp/numLFStbdSamples ;
 
 
 	    bPtr += (uint)(numLFStbdSamples*2);
@@ -660,7 +660,7 @@ namespace SDF2SegY {
           nSamples = BitConverter.ToUInt16(buffer, (int)bPtr);     
           bPtr += 2;
         }
-        activeChannels =   (uint)thisV4header.configuration &  0x000C;
+        activeChannels =   thisV4header.configuration &  0x000C;
 
         if (activeChannels == 12) /* 0x000C both HF channels  */
         {        
@@ -685,7 +685,7 @@ namespace SDF2SegY {
              temp += portHF[ptr];
             }
 
-           avgPortHF = (double)(temp/numHFPortSamples);
+           avgPortHF = temp/numHFPortSamples;
 
            temp = 0;
            bPtr += (uint)numHFPortSamples * 2;
@@ -706,7 +706,7 @@ namespace SDF2SegY {
             temp += stbdHF[ptr];
 	    }
 
-           avgStbdHF = (double)(temp/numHFStbdSamples);
+           avgStbdHF = temp/numHFStbdSamples;
         
 
            bPtr += (uint)(numHFStbdSamples*2);
@@ -715,7 +715,7 @@ namespace SDF2SegY {
           bPtr += 2;
         }
       
-        activeChannels = (uint)thisV4header.configuration  & 0x0010;
+        activeChannels = thisV4header.configuration  & 0x0010;
 
         if (activeChannels == 16)                       /* read in the sub bottom profiler 1 data */
         {   
@@ -738,7 +738,7 @@ namespace SDF2SegY {
      double[] data = new double[numLFPortSamples];                // allocate space for the double data
      
      for(UInt32 i=0; i < numLFPortSamples;++i)
-          data[i] = (double)portLF[i];                       // fills the structure with the short ints as doubles
+          data[i] = portLF[i];                       // fills the structure with the short ints as doubles
  
      return data;
   }
@@ -748,7 +748,7 @@ namespace SDF2SegY {
      double[] data = new double[numLFStbdSamples];
 
      for( UInt32 i = 0; i < numLFStbdSamples; ++i)
-          data[i] = (double)stbdLF[i];
+          data[i] = stbdLF[i];
  
      return data;
   }
@@ -758,7 +758,7 @@ namespace SDF2SegY {
      double[] data = new double[numHFPortSamples];
      
      for(UInt32 i=0; i < numHFPortSamples;++i)
-          data[i] = (double)portHF[i];
+          data[i] = portHF[i];
  
      return data;
   }
@@ -768,7 +768,7 @@ namespace SDF2SegY {
      double[] data = new double[numHFStbdSamples];
      
      for(UInt32 i = 0; i < numHFStbdSamples; ++i)
-          data[i] = (double)stbdHF[i];
+          data[i] = stbdHF[i];
  
      return data;
   }
