@@ -219,9 +219,9 @@ namespace SDF2SegY {
           return;					
 	 } 
 
-      uint thisUInt32 = BitConverter.ToUInt32(dataBuffer,0);
+      uint pingMarker = BitConverter.ToUInt32(dataBuffer,0);
          
-      if(thisUInt32 == 0xFFFFFFFF)
+      if(pingMarker == 0xFFFFFFFF)
           {
             // following data is the header version;
             // followed by the ping record  
@@ -614,7 +614,7 @@ namespace SDF2SegY {
           minPortLF = 32768;
           minStbdLF = 32768;
 
-          double temp = 0;
+          double sum = 0;
           for (Int32 ptr=0; ptr < numLFPortSamples; ++ptr)
 		{
                      portLF[ptr] = BitConverter.ToUInt16(buffer,(int)bPtr+(ptr*2));
@@ -625,12 +625,12 @@ namespace SDF2SegY {
 	            if (portLF[ptr] > maxPortLF)
 			maxPortLF =  portLF[ptr];
 
-                    temp +=  portLF[ptr];
+                    sum +=  portLF[ptr];
 	        }
 
 
-           avgPortLF = temp/ numLFPortSamples;
-           temp = 0;
+           avgPortLF = sum/ numLFPortSamples;
+           sum = 0;
            
            bPtr += (uint)numLFPortSamples * 2;
 
@@ -649,10 +649,10 @@ namespace SDF2SegY {
 	      if(stbdLF[ptr] > maxStbdLF)
 		   maxStbdLF =  stbdLF[ptr];
 
-              temp += stbdLF[ptr];
+              sum += stbdLF[ptr];
 	    }	
 
-            avgStbdLF = temp/numLFStbdSamples ;
+            avgStbdLF = sum/numLFStbdSamples ;
 
 
 	    bPtr += (uint)(numLFStbdSamples*2);
@@ -671,7 +671,7 @@ namespace SDF2SegY {
           minPortHF = 32768;
           maxStbdHF = 0;
           minStbdHF = 32768;
-          double temp = 0;
+          double sum = 0;
           for (Int32 ptr=0; ptr < numHFPortSamples; ++ptr)
 	    {
              portHF[ptr] = BitConverter.ToUInt16(buffer,(int)bPtr+(ptr*2));
@@ -682,12 +682,12 @@ namespace SDF2SegY {
 	    if(portHF[ptr] > maxPortHF)
 		maxPortHF =  portHF[ptr];
 
-             temp += portHF[ptr];
+             sum += portHF[ptr];
             }
 
-           avgPortHF = temp/numHFPortSamples;
+           avgPortHF = sum/numHFPortSamples;
 
-           temp = 0;
+           sum = 0;
            bPtr += (uint)numHFPortSamples * 2;
 
           numHFStbdSamples = BitConverter.ToUInt16(buffer,(int)bPtr); 
@@ -703,10 +703,10 @@ namespace SDF2SegY {
 	    if(stbdHF[ptr] > maxStbdHF)
 		maxStbdHF =  stbdHF[ptr];
 
-            temp += stbdHF[ptr];
+            sum += stbdHF[ptr];
 	    }
 
-           avgStbdHF = temp/numHFStbdSamples;
+           avgStbdHF = sum/numHFStbdSamples;
         
 
            bPtr += (uint)(numHFStbdSamples*2);
