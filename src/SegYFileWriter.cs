@@ -580,8 +580,7 @@ namespace SDF2SegY
                 this.thisTraceHeader.Coordinates = SwapSignedShort(2);
                 this.thisTraceHeader.Delay = SwapSignedShort(0);
 
-                // Here the swapped value is already a ushort; the extra cast does not change it.
-                this.thisTraceHeader.Samples = (ushort)SwapUnsignedShort((ushort)this.numberOfSamplesTotal);
+                this.thisTraceHeader.Samples = SwapUnsignedShort((ushort)this.numberOfSamplesTotal);
                 this.thisTraceHeader.SampleInterval = SwapSignedShort(this.sampleInterval);
                 this.thisTraceHeader.GainType = SwapSignedShort(1);
                 this.thisTraceHeader.GainConstant = SwapSignedShort(1);
@@ -696,11 +695,10 @@ namespace SDF2SegY
         // ------------------------------------
         private UInt32 SwapUnsignedInt(UInt32 source)
         {
-            UInt32 temp = source;
             // The masks keep each byte in its new position after the shift. For example,
             // 0x11223344 becomes 0x44332211.
-            return ((((temp) << 24) & 0xff000000) | (((temp) << 8) & 0x00ff0000) |
-                    (((temp) >> 8) & 0x0000ff00) | (((temp) >> 24) & 0x000000ff));
+            return ((((source) << 24) & 0xff000000) | (((source) << 8) & 0x00ff0000) |
+                    (((source) >> 8) & 0x0000ff00) | (((source) >> 24) & 0x000000ff));
         }
 
 
