@@ -656,8 +656,7 @@ namespace SDF2SegY
             // file only if PopulateFileHeader ran with bSwapBytes set on a little-endian host. The
             // text block is copied byte for byte either way.
             Marshal.StructureToPtr(this.thisFileHeader, headerPin.AddrOfPinnedObject(), true);
-            // 3600 matches the marshalled size of fileHeader.
-            segyFileStream.Write(fileHeaderBytes, 0, 3600);
+            segyFileStream.Write(fileHeaderBytes, 0, fileHeaderBytes.Length);
             headerPin.Free();
 
             // Returns the marshalled struct size, which is the number of bytes just written.
@@ -672,7 +671,7 @@ namespace SDF2SegY
             Byte[] traceHeaderBytes = new Byte[sizeof(UInt16) * 120];
             GCHandle headerPin = GCHandle.Alloc(traceHeaderBytes, GCHandleType.Pinned);
             Marshal.StructureToPtr(thisTraceHeader, headerPin.AddrOfPinnedObject(), true);
-            segyFileStream.Write(traceHeaderBytes, 0, 240);
+            segyFileStream.Write(traceHeaderBytes, 0, traceHeaderBytes.Length);
             headerPin.Free();
 
             return traceHeaderBytes.Length;
