@@ -400,14 +400,13 @@ namespace SDF2SegY
         {
             //digitizer version... 80 chars
             string digVersion = "C1 TORVORIO Atlantic.  Converted by SDF2Segy v1.0";
-            char[] charDigVers = digVersion.ToCharArray();
             unsafe
             {
                 fixed (byte* digVersionString = thisFileHeader.digVersion)
                 {
                     // Each char is cast to its low byte. Unwritten bytes of the 80-byte line stay
                     // zero, since the struct starts zero-initialised.
-                    for (int i = 0; i < digVersion.Length; ++i) { digVersionString[i] = (byte)charDigVers[i]; }
+                    for (int i = 0; i < digVersion.Length; ++i) { digVersionString[i] = (byte)digVersion[i]; }
                 }
             }
 
@@ -415,36 +414,33 @@ namespace SDF2SegY
 
             //left channel
             string leftChannel = "C2 Line";
-            char[] charLeftChannel = leftChannel.ToCharArray();
             unsafe
             {
                 fixed (byte* leftString = thisFileHeader.computerName)
                 {
-                    for (int i = 0; i < leftChannel.Length; ++i) { leftString[i] = (byte)charLeftChannel[i]; }
+                    for (int i = 0; i < leftChannel.Length; ++i) { leftString[i] = (byte)leftChannel[i]; }
                 }
             }
 
             //Right channel
             string rightChannel = string.Format("C3 {0}", sdfFileName);
-            char[] charRightChannel = rightChannel.ToCharArray();
             unsafe
             {
                 fixed (byte* rightString = thisFileHeader.channel0)
                 {
                     // The copy is clamped to 80 so a long SDF file name stays inside channel0.
-                    for (int i = 0; i < Math.Min(rightChannel.Length, 80); ++i) { rightString[i] = (byte)charRightChannel[i]; }
+                    for (int i = 0; i < Math.Min(rightChannel.Length, 80); ++i) { rightString[i] = (byte)rightChannel[i]; }
                 }
             }
 
 
             //File stuff
             string fileStuff = string.Format("C4 {0} {1} on {2}", appName, appVersion, System.Windows.Forms.SystemInformation.ComputerName);
-            char[] charFileStuff = fileStuff.ToCharArray();
             unsafe
             {
                 fixed (byte* fileStuffString = thisFileHeader.channel1)
                 {
-                    for (int i = 0; i < fileStuff.Length; ++i) { fileStuffString[i] = (byte)charFileStuff[i]; }
+                    for (int i = 0; i < fileStuff.Length; ++i) { fileStuffString[i] = (byte)fileStuff[i]; }
                 }
             }
 
